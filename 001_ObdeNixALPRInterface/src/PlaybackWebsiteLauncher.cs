@@ -51,7 +51,7 @@ public static class PlaybackWebsiteLauncher
             using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP);
             // A UDP connect sends no packet; it only makes the OS pick the outgoing interface, so
             // LocalEndPoint then holds that card's IPv4 address.
-            socket.Connect("8.8.8.8", 65530); // Kết nối ảo DNS để lấy IP card mạng hiện tại
+            socket.Connect(APIAndServerSettingViewModel.Instance.Setting.ProbeAddress, 65530); // Kết nối ảo DNS để lấy IP card mạng hiện tại
             
             if (socket.LocalEndPoint is IPEndPoint endPoint)
             {

@@ -4,16 +4,6 @@ using ObdeNix.ALPR.WebServer.Playback.Contracts;
 
 namespace ObdeNix.ALPR.WebServer.Playback.Security
 {
-    /// <summary>Why a login was refused.</summary>
-    public enum LoginError
-    {
-        None,
-        Locked,
-        Invalid,
-        NoPermission,
-        DefaultPassword
-    }
-
     /// <summary>The outcome of one login attempt.</summary>
     public sealed class LoginResult
     {
