@@ -106,12 +106,10 @@ namespace ObdeNix.ALPR.Tests
         /// <summary>Runs a tool to the end; its standard output.</summary>
         public static string Run(string tool, params string[] args)
         {
-            var info = new ProcessStartInfo(tool) { RedirectStandardOutput = true, RedirectStandardError = true };
+            var info = new ProcessStartInfo(tool) { RedirectStandardOutput = true };
             foreach (string arg in args) info.ArgumentList.Add(arg);
             using (var process = Process.Start(info))
             {
-                process.ErrorDataReceived += (s, e) => { };
-                process.BeginErrorReadLine();
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 Assert.True(process.ExitCode == 0, tool + " failed");

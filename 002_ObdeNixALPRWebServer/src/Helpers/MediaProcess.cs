@@ -9,14 +9,13 @@ namespace ObdeNix.ALPR.WebServer.Helpers
     /// </summary>
     public static class MediaProcess
     {
-        /// <summary>Starts the tool with standard output redirected; standard error is drained in the background.</summary>
+        /// <summary>Starts the tool with standard output redirected; its errors go to this process's standard error.</summary>
         public static Process Start(string tool, IEnumerable<string> args)
         {
             var info = new ProcessStartInfo(tool)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
-                RedirectStandardError = true,
                 RedirectStandardInput = true,
                 CreateNoWindow = true
             };
@@ -26,8 +25,6 @@ namespace ObdeNix.ALPR.WebServer.Helpers
             }
             var process = Process.Start(info);
             process.StandardInput.Close();
-            process.ErrorDataReceived += (sender, e) => { };
-            process.BeginErrorReadLine();
             return process;
         }
 
