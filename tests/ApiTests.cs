@@ -1,6 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -71,6 +74,20 @@ namespace ObdeNix.ALPR.Tests
             Assert.Equal(HttpStatusCode.NotFound, _server.Post("/api/delete-bookmark", "{\"id\":" + id + "}").StatusCode);
             Assert.Equal(HttpStatusCode.MethodNotAllowed, _server.Get("/api/save-bookmark").StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, _server.Post("/api/save-bookmark", "{\"cameraId\":1,\"name\":\"x\"}").StatusCode);
+        }
+
+        [Fact]
+        public void PostWithoutABodyLeavesTheServerRunning()
+        {
+            using (var client = new TcpClient("127.0.0.1", _server.Port))
+            using (var stream = client.GetStream())
+            {
+                byte[] request = System.Text.Encoding.ASCII.GetBytes("POST /api/cancel-export-video HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+                stream.Write(request, 0, request.Length);
+                Assert.StartsWith("HTTP/1.1 411", new StreamReader(stream).ReadLine());
+            }
+            Thread.Sleep(500);
+            Assert.Equal(HttpStatusCode.OK, _server.Get("/api/cameras").StatusCode);
         }
     }
 }

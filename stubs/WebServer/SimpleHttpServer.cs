@@ -71,14 +71,24 @@ namespace ObdeNix.WebServer.Core
 
         private void Serve(HttpListenerContext context)
         {
-            var entry = new RequestLogEntry
+            RequestLogEntry entry;
+            try
             {
-                Id = RequestLog.NextId(),
-                Time = DateTime.Now,
-                ClientAddress = context.Request.RemoteEndPoint == null ? "" : context.Request.RemoteEndPoint.Address.ToString(),
-                Method = context.Request.HttpMethod,
-                Path = context.Request.Url.AbsolutePath
-            };
+                entry = new RequestLogEntry
+                {
+                    Id = RequestLog.NextId(),
+                    Time = DateTime.Now,
+                    ClientAddress = context.Request.RemoteEndPoint == null ? "" : context.Request.RemoteEndPoint.Address.ToString(),
+                    Method = context.Request.HttpMethod,
+                    Path = context.Request.Url.AbsolutePath
+                };
+            }
+            catch (Exception ex)
+            {
+                // HttpListener has answered this request itself (411 for a body without a length) and closed it.
+                Console.Error.WriteLine(DateTime.Now + " a request already answered by the listener was dropped: " + ex.Message);
+                return;
+            }
             Stopwatch watch = Stopwatch.StartNew();
             try
             {
