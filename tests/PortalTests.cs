@@ -1,7 +1,10 @@
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -35,6 +38,19 @@ namespace ObdeNix.ALPR.Tests
             var logout = _server.Post("/playback/api/logout", "", cookie);
             Assert.Contains("Max-Age=0", logout.Headers.GetValues("Set-Cookie").First());
             Assert.Equal(HttpStatusCode.Unauthorized, _server.Get("/playback/api/me", cookie).StatusCode);
+
+            // A body that reaches the server in two pieces is read whole.
+            using (var client = new TcpClient("127.0.0.1", _server.Port))
+            using (var stream = client.GetStream())
+            {
+                byte[] json = Encoding.ASCII.GetBytes("{\"username\":\"admin\",\"password\":\"secret1\"}");
+                byte[] head = Encoding.ASCII.GetBytes("POST /playback/api/login HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: " + json.Length + "\r\n\r\n");
+                stream.Write(head, 0, head.Length);
+                stream.Write(json, 0, 10);
+                Thread.Sleep(300);
+                stream.Write(json, 10, json.Length - 10);
+                Assert.StartsWith("HTTP/1.1 200", new StreamReader(stream).ReadLine());
+            }
         }
 
         [Fact]

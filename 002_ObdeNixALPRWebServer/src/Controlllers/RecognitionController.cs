@@ -29,7 +29,7 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
         }
 
         // sử dụng lớp đồng bộ hóa để bảo vệ luồng xử lý an nhận kết quả trả về, đảm bảo cho lần này nhận được kết quả rõ ràng
-        private object _lockCS = new object();
+        private static readonly object _lockCS = new object();
 
         /// <summary>
         /// Only POST runs recognition; any other method gets 405.

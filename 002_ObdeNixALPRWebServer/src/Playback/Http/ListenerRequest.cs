@@ -53,7 +53,10 @@ namespace ObdeNix.ALPR.WebServer.Playback.Http
             using (var reader = new StreamReader(_context.Request.InputStream, encoding))
             {
                 var buffer = new char[MaxBodyChars];
-                int read = reader.Read(buffer, 0, buffer.Length);
+                // ReadBlock keeps reading until the buffer is full or the body ends, however it
+                // arrives; a body past the buffer is an error rather than cut short.
+                int read = reader.ReadBlock(buffer, 0, buffer.Length);
+                if (reader.Read() >= 0) throw new InvalidDataException("request body is longer than " + MaxBodyChars + " characters");
                 return read <= 0 ? "" : new string(buffer, 0, read);
             }
         }
