@@ -95,7 +95,7 @@ namespace ObdeNix.ALPR.WebServer.Playback.Handlers
 
             // The existing session cookie is passed in so the login service can deal with the
             // prior session.
-            LoginResult result = _login.Login(username, password, request.ClientIp, request.GetCookie("nit_pb"));
+            LoginResult result = _login.Login(username, password, request.ClientIp, request.GetCookie(PlaybackCookie.Name));
             switch (result.Error)
             {
                 case LoginError.None:
@@ -139,7 +139,7 @@ namespace ObdeNix.ALPR.WebServer.Playback.Handlers
         public PlaybackReply Handle(IPlaybackRequest request, PlaybackSession session)
         {
             // The cookie is cleared in the reply whether or not the store held the token.
-            _sessions.Remove(request.GetCookie("nit_pb"));
+            _sessions.Remove(request.GetCookie(PlaybackCookie.Name));
             var reply = PlaybackReply.Json(200, new JsonWriter().BeginObject().Field("ok", true).EndObject().ToString());
             reply.SetCookies.Add(PlaybackCookie.Clear());
             return reply;

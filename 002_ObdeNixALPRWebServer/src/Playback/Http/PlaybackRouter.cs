@@ -57,7 +57,7 @@ namespace ObdeNix.ALPR.WebServer.Playback.Http
 
             if (match.RequiresSession)
             {
-                session = _sessions.Touch(request.GetCookie("nit_pb"), _stillAllowed);
+                session = _sessions.Touch(request.GetCookie(PlaybackCookie.Name), _stillAllowed);
 
                 if (session == null)
                 {
