@@ -26,14 +26,14 @@ namespace ObdeNix.ALPR.WebServer.Playback.Hls
         protected override PlaybackReply Respond(IPlaybackRequest request, HlsRoute route, RunSession session)
         {
             MediaRun media = session.Media;
-            bool forceHevcOutput = request.GetQuery("hevc") == "1";
+            bool clientSupportsHevc = request.GetQuery("hevc") == "1";
 
             IList<QualityLevel> levels = QualityLadder.For(
                 media.Codec,
                 media.Width,
                 media.Height,
                 media.BitrateBps,
-                forceHevcOutput,
+                clientSupportsHevc,
                 Media.SupportsTranscode);
 
             if (levels.Count == 0)
