@@ -38,7 +38,7 @@ namespace ObdeNix.ALPR.WebServer.Playback.Domain
 
             // Remux is offered when the source is already H.264, or HEVC on a browser that decodes
             // it.
-            if (codec == OriginalAsH264 || (codec == "hevc" && clientSupportsHevc))
+            if (codec == "h264" || (codec == "hevc" && clientSupportsHevc))
                 levels.Add(Make(Original, width, height, bitrate, true));
             else if (transcodeAvailable)
                 levels.Add(Make(OriginalAsH264, width, height, TranscodeBandwidth(height), false));
@@ -58,9 +58,9 @@ namespace ObdeNix.ALPR.WebServer.Playback.Domain
         // an upscale, or a re-encode while the encoder is missing).
         public static bool Allows(string id, string codec, int height, bool transcodeAvailable)
         {
-            if (id == Original) return codec == OriginalAsH264 || codec == "hevc";
+            if (id == Original) return codec == "h264" || codec == "hevc";
             if (!transcodeAvailable) return false;
-            if (id == OriginalAsH264) return codec != OriginalAsH264;
+            if (id == OriginalAsH264) return codec != "h264";
             int target;
             if (!int.TryParse(id, NumberStyles.None, CultureInfo.InvariantCulture, out target)) return false;
             // Only heights on the ladder and below the source are accepted, so no upscale.

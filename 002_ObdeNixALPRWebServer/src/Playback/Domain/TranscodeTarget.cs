@@ -18,7 +18,7 @@ namespace ObdeNix.ALPR.WebServer.Playback.Domain
         /// </summary>
         public static TranscodeTarget Resolve(string quality, string codec, int width, int height, long sourceBitrate)
         {
-            if (quality == "orig") return null;
+            if (quality == QualityLadder.Original) return null;
             // Tries the first variant set, then the second; the first matching non-remux level
             // wins.
             var target = Find(quality, QualityLadder.For(codec, width, height, sourceBitrate, false, true));
