@@ -32,7 +32,7 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
             bool isDefaultImage = false;
             if (context.Request.QueryString["default"]!= null)
             {
-                string defaultStr = context.Request.QueryString["default"].ToString();
+                string defaultStr = context.Request.QueryString["default"];
                 isDefaultImage = defaultStr == "1" || defaultStr.ToLower() == "true";
             }
             DateTime lastModify;
