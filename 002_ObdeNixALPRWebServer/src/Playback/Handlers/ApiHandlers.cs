@@ -82,7 +82,7 @@ namespace ObdeNix.ALPR.WebServer.Playback.Handlers
             Dictionary<string, string> body;
             // Any exception from the deserializer, including on an empty body, is logged by type
             // name only, so the password never reaches the log.
-            try { body = Common.Base.JsonConvert2.DeserializeObject<Dictionary<string, string>>(request.ReadBodyText()); }
+            try { body = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(request.ReadBodyText()); }
             catch (Exception e)
             {
                 if (_log != null) _log.Info("web playback login: unreadable request body (" + e.GetType().Name + ")");
